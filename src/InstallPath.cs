@@ -477,6 +477,64 @@ namespace Installer
 
             return false;
         }
+        /***********************************
+        * Find_XP
+        *   Windows before Vista has no Win32_Volume class: walk the volumes through kernel32
+        */
+        bool Find_XP()
+        {
+            int ArraySize = 1024;
+            int VolumeNameSize = 64;
+            int FileSystemNameSize = 64;
+            StringBuilder VolumeName = new StringBuilder(ArraySize, ArraySize);
+            StringBuilder VolumeLabel = new StringBuilder(VolumeNameSize, VolumeNameSize);
+            StringBuilder FileSystemName = new StringBuilder(FileSystemNameSize, FileSystemNameSize);
+            string VolumePathNames = new string('\0', ArraySize);
+            UInt32 ReturnedLength = 0;
+            DriveType Type;
+            IntPtr FindHandle;
+
+            FindHandle = FindFirstVolume(VolumeName, (uint)ArraySize);
+            if (FindHandle.ToInt32() == INVALID_HANDLE_VALUE)
+            {
+                return false;
+            }
+
+            do
+            {
+                if (GetVolumeInformation(VolumeName.ToString(), VolumeLabel, VolumeNameSize, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, FileSystemName, FileSystemNameSize) != 0)
+                {
+                    LogFileMessage("Partition: " + VolumeLabel.ToString());
+                    Type = GetDriveType(VolumeName.ToString());
+
+                    if (VolumeLabel.ToString().Equals(m_VolumeLabel, StringComparison.CurrentCultureIgnoreCase) &&
+                        ((m_UsbInstall && Type == DriveType.Removable) || (!m_UsbInstall && Type == DriveType.Fixed)))
+                    {
+                        m_InstallPathVolGuid = VolumeName.ToString();
+
+                        if (GetVolumePathNamesForVolumeNameW(m_InstallPathVolGuid, VolumePathNames, (uint)ArraySize, ref ReturnedLength) && VolumePathNames[0] != '\0')
+                        {
+                            HPTOOLSVOLPATH = VolumePathNames.Substring(0, VolumePathNames.IndexOf('\0'));
+                            LogFileMessage("Partition: " + VolumeLabel.ToString() + " - Drive Letter");
+                            m_DriveLetterAssigned = true;
+                        }
+                        else
+                        {
+                            HPTOOLSVOLPATH = @"\" + m_VolumeLabel + @"_tempmount\";
+                            LogFileMessage("Partition: " + VolumeLabel.ToString() + " - no Drive Letter");
+                            m_DriveLetterAssigned = false;
+                        }
+
+                        FindVolumeClose(FindHandle);
+                        return true;
+                    }
+                }
+            }
+            while (FindNextVolume(FindHandle, VolumeName, (uint)ArraySize));
+
+            FindVolumeClose(FindHandle);
+            return false;
+        }
 
         bool DetectGPTPartitions(out uint EspPartitionIndex)
         {
