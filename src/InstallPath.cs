@@ -378,6 +378,7 @@ namespace Installer
             if (HPTools != null)
             {
                 HPTools.SetValue("HpToolsSize", (TempPartitionSize / (1024 * 1024)), RegistryValueKind.DWord);
+                HPTools.Close();
             }
 
             return TempPartitionSize;
@@ -709,6 +710,7 @@ namespace Installer
                                 {
                                     if (SetVolumeLabel(volumeName.ToString(), m_VolumeLabel))
                                     {
+                                        FindVolumeClose(Foo);
                                         return true;
                                     }
                                 }
@@ -845,7 +847,7 @@ namespace Installer
 
                 format.EnableRaisingEvents = false;
                 format.StartInfo.FileName = "format";
-                format.StartInfo.Arguments = strTempMount + " /FS:FAT32 /V:HP_TOOLS/y";
+                format.StartInfo.Arguments = strTempMount + " /FS:FAT32 /V:" + m_VolumeLabel + " /y";
                 format.Start();
                 format.WaitForExit();
 
@@ -1020,7 +1022,7 @@ namespace Installer
 
             LogFileMessage("ExecuteInstall() ");
 
-            if (m_EnableEspInstall && m_EspPartitionIndex != uint.MaxValue)
+            if (!m_UsbInstall && m_EnableEspInstall && m_EspPartitionIndex != uint.MaxValue)
             {
                 // Assign temporary drive letter to EFI System partition
                 // 
@@ -1093,7 +1095,7 @@ namespace Installer
 
             string myPoint = mountPoint.EndsWith(@"\") ? mountPoint : mountPoint + @"\";
             rVal = SetVolumeMountPoint(myPoint, m_InstallPathVolGuid);
-            err = GetLastError();
+            err = (UInt32)Marshal.GetLastWin32Error();
             if (!rVal)
             {
                 LogFileMessage("SetVolumeMountPoint failed.  error " + Convert.ToString((long)err, 10));

@@ -4,6 +4,7 @@
  * the working directory: the volumes are the rows of Win32_Volume.tsv (DeviceID, Label, DriveLetter,
  * DriveType, FileSystem) and the SMBIOS table is smbios.bin.
  */
+#include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -77,7 +78,7 @@ static int FindVolumeRow(const char *Root)
             (Letter[0] && strncmp(Letter, Root, 2) == 0 && strcmp(Root + 2, "\\") == 0))
             return Row;
     }
-    LastError = 2; /* ERROR_FILE_NOT_FOUND */
+    errno = LastError = 2; /* ERROR_FILE_NOT_FOUND; Mono reads errno for Marshal.GetLastWin32Error */
     return 0;
 }
 

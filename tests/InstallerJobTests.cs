@@ -144,6 +144,13 @@ namespace Installer.Tests
             Assert.Equal(0, Run(Dir, "/silent /esp /mode:NoCopy"));
             Assert.Equal("D:/s\nD:/D\n", Read(Dir, "mountvol.log"));
             Assert.Equal("", Read(Dir, "diskpart.log"));
+
+            // a USB install on the same machine goes to the key, not the ESP
+            string Usb = Machine("Win32_DiskPartition.tsv", GptDisk, "Win32_DiskDrive.tsv", Drives + "0\tIDE\t2\t256060514304\n1\tUSB\t1\t8004304896\n",
+                                 "Win32_Volume.tsv", Volumes + "V1\tHP_TOOLS\tE:\t2\tFAT32\n");
+            Assert.Equal(0, Run(Usb, "/silent /usb /esp /mode:NoCopy"));
+            Assert.Equal("", Read(Usb, "mountvol.log"));
+            Assert.Contains("Partition: HP_TOOLS - Drive Letter", Log(Usb));
         }
 
         [Fact]
@@ -253,13 +260,14 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void Job9_EveryMessageTagHasItsEnglishText()
+        public void Job9_EveryMessageTagHasItsTextInEveryLanguage()
         {
             XmlDocument Messages = new XmlDocument();
             Messages.Load(Assembly.LoadFrom(Exe).GetManifestResourceStream("Installer.InstallerMessages.xml"));
-            XmlNode English = Messages.GetElementsByTagName("en-US")[0];
-            foreach (Match Tag in Regex.Matches(File.ReadAllText(Path.Combine(Root, "src/InstallPath.cs")), "LocalizedMessageDisplay\\(\"(\\w+)\""))
-                Assert.NotEmpty(English[Tag.Groups[1].Value].InnerText);
+            string Source = File.ReadAllText(Path.Combine(Root, "src/InstallPath.cs"));
+            foreach (Match Language in Regex.Matches(Source, "return \"(\\w\\w-\\w\\w)\";"))
+                foreach (Match Tag in Regex.Matches(Source, "LocalizedMessageDisplay\\(\"(\\w+)\""))
+                    Assert.NotEmpty(Messages.GetElementsByTagName(Language.Groups[1].Value)[0][Tag.Groups[1].Value].InnerText);
         }
 
         [Fact]
