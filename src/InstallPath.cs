@@ -684,24 +684,24 @@ namespace Installer
                 //
                 // find the drive and partition label
                 //
-                int m_nArraySize = 1024; // this is just a number I picked kinda out of SWAG to begin with.
-                int m_nVolumeNameSize = 64;
-                int m_nFileSystemNameSize = 64;
-                StringBuilder volumeName = new StringBuilder(m_nArraySize, m_nArraySize);
-                StringBuilder volumeLabel = new StringBuilder(m_nVolumeNameSize, m_nVolumeNameSize);
-                StringBuilder fileSystemName = new StringBuilder(m_nFileSystemNameSize, m_nFileSystemNameSize);
-                IntPtr Foo;
+                int ArraySize = 1024; // this is just a number I picked kinda out of SWAG to begin with.
+                int VolumeNameSize = 64;
+                int FileSystemNameSize = 64;
+                StringBuilder volumeName = new StringBuilder(ArraySize, ArraySize);
+                StringBuilder volumeLabel = new StringBuilder(VolumeNameSize, VolumeNameSize);
+                StringBuilder fileSystemName = new StringBuilder(FileSystemNameSize, FileSystemNameSize);
+                IntPtr FindHandle;
 
-                Foo = FindFirstVolume(volumeName, (uint)m_nArraySize); // this is our search in the directory tree
+                FindHandle = FindFirstVolume(volumeName, (uint)ArraySize); // this is our search in the directory tree
 
                 //
                 // if this fails we are SOL from the getgo
                 //
-                if (Foo.ToInt32() != -1)
+                if (FindHandle.ToInt32() != INVALID_HANDLE_VALUE)
                 {
                     do
                     {
-                        if (GetVolumeInformation(volumeName.ToString(), volumeLabel, m_nVolumeNameSize, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, fileSystemName, m_nFileSystemNameSize) != 0)
+                        if (GetVolumeInformation(volumeName.ToString(), volumeLabel, VolumeNameSize, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, fileSystemName, FileSystemNameSize) != 0)
                         {
                             DriveType type = GetDriveType(volumeName.ToString());
                             if (fileSystemName.ToString() == "FAT" || fileSystemName.ToString() == "FAT32")
@@ -710,16 +710,16 @@ namespace Installer
                                 {
                                     if (SetVolumeLabel(volumeName.ToString(), m_VolumeLabel))
                                     {
-                                        FindVolumeClose(Foo);
+                                        FindVolumeClose(FindHandle);
                                         return true;
                                     }
                                 }
                             }
                         } // else GetVolumeInformation failed 
                     }
-                    while (FindNextVolume(Foo, volumeName, (uint)m_nArraySize));
+                    while (FindNextVolume(FindHandle, volumeName, (uint)ArraySize));
 
-                    FindVolumeClose(Foo);
+                    FindVolumeClose(FindHandle);
                 } /// else FindFirstVolume failed
                 return false;
             }
