@@ -1285,7 +1285,7 @@ namespace Installer
                     {
                         File.Copy(@"C:\windows\MellaDor\" + file, mountPoint + BasePath + @"\SystemDiags\" + file, true);
                     }
-                    if (m_InstallFileList == 0 || m_InstallFileList == InstallFileList.Install_All_Files)
+                    if (m_InstallFileList == InstallFileList.Install_Original_FileList || m_InstallFileList == InstallFileList.Install_All_Files)
                     {
                         foreach (string file in SystemDiagsOriginalFiles)
                         {
@@ -1308,7 +1308,7 @@ namespace Installer
                     {
                         File.Copy(@"C:\windows\MellaDor\" + file, mountPoint + BasePath + @"\BIOSUpdate\" + file, true);
                     }
-                    if (m_InstallFileList == 0 || m_InstallFileList == InstallFileList.Install_All_Files)
+                    if (m_InstallFileList == InstallFileList.Install_Original_FileList || m_InstallFileList == InstallFileList.Install_All_Files)
                     {
                         foreach (string file in BiosUpdateOriginalFiles)
                         {
