@@ -1227,24 +1227,21 @@ namespace Installer
                 {
                     if (File.Exists(mountPoint + BasePath + @"\SystemDiags\" + file))
                     {
-                        FileAttributes fileAttribs = FileAttributes.Normal;
-                        File.SetAttributes(mountPoint + BasePath + @"\SystemDiags\" + file, fileAttribs);
+                        File.SetAttributes(mountPoint + BasePath + @"\SystemDiags\" + file, FileAttributes.Normal);
                     }
                 }
                 foreach (string file in SystemDiagsOriginalFiles)
                 {
                     if (File.Exists(mountPoint + BasePath + @"\SystemDiags\" + file))
                     {
-                        FileAttributes fileAttribs = FileAttributes.Normal;
-                        File.SetAttributes(mountPoint + BasePath + @"\SystemDiags\" + file, fileAttribs);
+                        File.SetAttributes(mountPoint + BasePath + @"\SystemDiags\" + file, FileAttributes.Normal);
                     }
                 }
                 foreach (string file in SystemDiagsNewFiles)
                 {
                     if (File.Exists(mountPoint + BasePath + @"\SystemDiags\" + file))
                     {
-                        FileAttributes fileAttribs = FileAttributes.Normal;
-                        File.SetAttributes(mountPoint + BasePath + @"\SystemDiags\" + file, fileAttribs);
+                        File.SetAttributes(mountPoint + BasePath + @"\SystemDiags\" + file, FileAttributes.Normal);
                     }
                 }
             }
@@ -1255,24 +1252,21 @@ namespace Installer
                 {
                     if (File.Exists(mountPoint + BasePath + @"\BIOSUpdate\" + file))
                     {
-                        FileAttributes fileAttribs = FileAttributes.Normal;
-                        File.SetAttributes(mountPoint + BasePath + @"\BIOSUpdate\" + file, fileAttribs);
+                        File.SetAttributes(mountPoint + BasePath + @"\BIOSUpdate\" + file, FileAttributes.Normal);
                     }
                 }
                 foreach (string file in BiosUpdateOriginalFiles)
                 {
                     if (File.Exists(mountPoint + BasePath + @"\BIOSUpdate\" + file))
                     {
-                        FileAttributes fileAttribs = FileAttributes.Normal;
-                        File.SetAttributes(mountPoint + BasePath + @"\BIOSUpdate\" + file, fileAttribs);
+                        File.SetAttributes(mountPoint + BasePath + @"\BIOSUpdate\" + file, FileAttributes.Normal);
                     }
                 }
                 foreach (string file in BiosUpdateNewFiles)
                 {
                     if (File.Exists(mountPoint + BasePath + @"\BIOSUpdate\" + file))
                     {
-                        FileAttributes fileAttribs = FileAttributes.Normal;
-                        File.SetAttributes(mountPoint + BasePath + @"\BIOSUpdate\" + file, fileAttribs);
+                        File.SetAttributes(mountPoint + BasePath + @"\BIOSUpdate\" + file, FileAttributes.Normal);
                     }
                 }
             } // BIOS updates
