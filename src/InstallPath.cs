@@ -51,9 +51,6 @@ namespace Installer
             string lpszVolumeMountPoint
             );
         [DllImport("kernel32.dll", SetLastError = true)]
-        internal static extern UInt32 GetLastError();
-
-        [DllImport("kernel32.dll", SetLastError = true)]
         internal static extern IntPtr FindFirstVolume(
            [Out] System.Text.StringBuilder lpszVolumeName,
            UInt32 BufferLength
@@ -183,7 +180,6 @@ namespace Installer
         public UInt64 GetBIOSCharacteristics()
         {
             UInt64 result = 0;
-            int szFirmwareTable = 0;
             uint Signature = 0;
             UInt32 rc, dataLength = 0;
 
@@ -241,8 +237,8 @@ namespace Installer
              *   SCID == System Configuration ID
              * 
              */
-            szSCIDQuery = string.Format("SELECT Value FROM HP_BIOSSetting WHERE Name = 'System Configuration ID'");
-            szPCIDQuery = string.Format("SELECT Value FROM HP_BIOSSetting WHERE Name = 'PCID'");
+            szSCIDQuery = "SELECT Value FROM HP_BIOSSetting WHERE Name = 'System Configuration ID'";
+            szPCIDQuery = "SELECT Value FROM HP_BIOSSetting WHERE Name = 'PCID'";
 
             
             try
@@ -747,7 +743,6 @@ namespace Installer
             UInt64 CreatePartitionOffset = 0;
             UInt64 StartingOffset;
             UInt64 Size;
-            UInt32 PartitionIndex = 0;
 
 
             foreach (ManagementObject Partition in collection)
@@ -764,7 +759,6 @@ namespace Installer
                 }
 
                 PreviousOffset = StartingOffset + Size;
-                PartitionIndex++;
             }
 
             if ((CreatePartitionOffset == 0) && (PreviousOffset < DiskSize) && ((DiskSize - PreviousOffset) >= m_PartitionSize))
