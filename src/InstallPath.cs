@@ -424,9 +424,9 @@ namespace Installer
                 ManagementObjectSearcher moSearcher = new ManagementObjectSearcher("Select * from Win32_Volume");
                 ManagementObjectCollection collection = moSearcher.Get();
 
-                foreach (ManagementObject disk in collection)
+                foreach (ManagementObject Volume in collection)
                 {
-                    props = disk.Properties;
+                    props = Volume.Properties;
                     if (props["Label"].Value != null)
                         LogFileMessage("Partition: " + props["Label"].Value.ToString());
 
@@ -448,7 +448,7 @@ namespace Installer
                             {
                                 HPTOOLSVOLPATH = @"\" + m_VolumeLabel + @"_tempmount\";
                                 LogFileMessage("Partition: " + props["Label"].Value.ToString() + " - no Drive Letter");
-                                m_InstallPathVolGuid = disk.Properties["DeviceID"].Value.ToString();
+                                m_InstallPathVolGuid = Volume.Properties["DeviceID"].Value.ToString();
                                 m_DriveLetterAssigned = false;
                                 return true;
                             }
@@ -459,7 +459,7 @@ namespace Installer
                             {
                                 HPTOOLSVOLPATH = DriveLetter + @"\";
                                 LogFileMessage("Partition: " + props["Label"].Value.ToString() + " - Drive Letter");
-                                m_InstallPathVolGuid = disk.Properties["DeviceID"].Value.ToString();
+                                m_InstallPathVolGuid = Volume.Properties["DeviceID"].Value.ToString();
                                 m_DriveLetterAssigned = true;
                                 return true;
                             }
@@ -971,15 +971,15 @@ namespace Installer
 
         int FindAvailableDriveLetter()
         {
-            int Drives, MaxDrive;
+            int Drives, DriveNumber;
             Drives = GetLogicalDrives();
 
             if (Drives != 0)
             {
-                for (MaxDrive = 2; MaxDrive < 26; MaxDrive++)
+                for (DriveNumber = 2; DriveNumber < 26; DriveNumber++)
                 {
-                    if ((Drives & (1 << MaxDrive)) == 0)
-                        return MaxDrive;
+                    if ((Drives & (1 << DriveNumber)) == 0)
+                        return DriveNumber;
                 }
             }
             return 0;
