@@ -10,7 +10,7 @@ using Xunit;
 namespace Installer.Tests
 {
     // Each test runs the installer as its users do, stubs/run DIR options, on a machine folder it lays.
-    public class InstallerJobTests
+    public class InstallerTests
     {
         static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
         static readonly string Exe = Path.Combine(Root, "src/bin/Debug/net48/Installer.exe");
@@ -20,7 +20,7 @@ namespace Installer.Tests
         const string Volumes = "DeviceID\tLabel\tDriveLetter\tDriveType\tFileSystem\nV0\tWindows\tC:\t3\tNTFS\n";
         const string GptDisk = Partitions + "0\t0\tGPT: System\t1048576\t104857600\n0\t1\tGPT: Basic Data\t122683392\t255937830912\n";
 
-        static InstallerJobTests()
+        static InstallerTests()
         {
             if (Directory.Exists(Machines))
                 Directory.Delete(Machines, true);
@@ -73,7 +73,7 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void Job1_StartCreatesThePartitionFindsItAndInstalls()
+        public void StartCreatesThePartitionFindsItAndInstalls()
         {
             string Dir = Machine();
             Assert.Equal(0, Run(Dir, "/silent /mode:NoCopy"));
@@ -83,7 +83,7 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void Job2_LogStartsWithTheVersionAndFollowsEachStep()
+        public void LogStartsWithTheVersionAndFollowsEachStep()
         {
             string Dir = Machine("Win32_Volume.tsv", Volumes + "V1\tDIAGS\t\t3\tFAT32\n");
             Assert.Equal(0, Run(Dir, "/silent /mode:NoCopy /label:Diags"));
@@ -95,7 +95,7 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void Job3_FileListFromTheBiosCharacteristics()
+        public void FileListFromTheBiosCharacteristics()
         {
             string Bit53 = Smbios(Machine(), 1UL << 53), Bits53And54 = Smbios(Machine(), 3UL << 53), Usb = Smbios(Machine(), 1UL << 53);
             Run(Bit53, "/silent /mode:NoCopy");
@@ -108,7 +108,7 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void Job4_PartitionSizeFromTheScidOrTheSizeOption()
+        public void PartitionSizeFromTheScidOrTheSizeOption()
         {
             string Scid = Machine("HP_BIOSSetting.tsv", "Name\tValue\nSystem Configuration ID\tA1000003\nPCID\tA0000000\n");
             Assert.Equal(0, Run(Scid, "/silent /mode:NoCopy"));
@@ -138,7 +138,7 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void Job5_GptDiskWithEspAndEspOptionInstallsToTheEsp()
+        public void GptDiskWithEspAndEspOptionInstallsToTheEsp()
         {
             string Dir = Machine("Win32_DiskPartition.tsv", GptDisk);
             Assert.Equal(0, Run(Dir, "/silent /esp /mode:NoCopy"));
@@ -177,7 +177,7 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void Job6_NoFreeSpaceShrinksTheLargestNtfsPartitionThenCreates()
+        public void NoFreeSpaceShrinksTheLargestNtfsPartitionThenCreates()
         {
             string Dir = Machine("Win32_DiskPartition.tsv", Partitions + "0\t0\tInstallable File System\t1048576\t256000000000\n");
             Assert.Equal(0, Run(Dir, "/silent /mode:NoCopy"));
@@ -215,7 +215,7 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void Job7_UsbKeyIsRelabelledFoundAndInstalledTo()
+        public void UsbKeyIsRelabelledFoundAndInstalledTo()
         {
             string Dir = Machine("Win32_DiskDrive.tsv", Drives + "0\tIDE\t1\t256060514304\n1\tUSB\t1\t8004304896\n",
                                  "Win32_Volume.tsv", Volumes + "V1\tKINGSTON\tE:\t2\tFAT32\n");
@@ -236,7 +236,7 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void Job8_InstallCopiesTheModesFilesToTheAssignedLetter()
+        public void InstallCopiesTheModesFilesToTheAssignedLetter()
         {
             string Dir = Machine("Win32_Volume.tsv", Volumes + "V1\tHP_TOOLS\t\t3\tFAT32\n");
             string[] Files = { "CryptRSA.efi", "CryptRSA32.efi", "HpBiosMgmt.efi", "HpBiosMgmt32.efi", "HpBiosMgmt.s09", "HpBiosMgmt32.s09", "HpBiosMgmt.s12", "HpBiosMgmt32.s12", "HpBiosMgmt.s14", "HpBiosMgmt32.s14" };
@@ -260,7 +260,7 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void Job9_EveryMessageTagHasItsTextInEveryLanguage()
+        public void EveryMessageTagHasItsTextInEveryLanguage()
         {
             XmlDocument Messages = new XmlDocument();
             Messages.Load(Assembly.LoadFrom(Exe).GetManifestResourceStream("Installer.InstallerMessages.xml"));
